@@ -178,7 +178,15 @@ namespace ECGConversion.DICOM
             ReadSignalsValues();
             ReadDiagnosticStatements();
             Read();
-            if (eIt != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(eIt);
+            if (eIt != null) ReleaseComObject(eIt);
+        }
+
+        /// <summary>
+        /// Releases a COM object of the DICOM toolkit; Marshal.ReleaseComObject throws for any other object.
+        /// </summary>
+        private static void ReleaseComObject(object obj)
+        {
+            if (System.Runtime.InteropServices.Marshal.IsComObject(obj)) System.Runtime.InteropServices.Marshal.ReleaseComObject(obj);
         }
 
         /// <summary>
@@ -241,7 +249,7 @@ namespace ECGConversion.DICOM
                 }
                 if (cIt != null)
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(chIt);
+                    ReleaseComObject(chIt);
                 }
                 return;
             }
@@ -564,7 +572,7 @@ namespace ECGConversion.DICOM
             }
             if (chIt != null)
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(chIt);
+                ReleaseComObject(chIt);
             }            
         }
         /// <summary>
@@ -634,7 +642,7 @@ namespace ECGConversion.DICOM
             if (WaveformPaddingValue != -1) signals.TrimSignals( WaveformPaddingValue );
             if (chIt != null)
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(chIt);
+                ReleaseComObject(chIt);
             }
             return 0;
         }
@@ -1041,19 +1049,19 @@ namespace ECGConversion.DICOM
                     catch (Exception)
                     {
                     }
-                    if (txt != "" && maxGroup < group)
-                    {
-                        maxGroup = group;
-                        stats.Clear();
-                    }
-                    if (maxGroup == group) { stats.Add(txt); }
                     cIt.Next();
                 }
+                if (txt != "" && maxGroup < group)
+                {
+                    maxGroup = group;
+                    stats.Clear();
+                }
+                if (txt != "" && maxGroup == group) { stats.Add(txt); }
                 chIt.Next();
             }
             if (chIt != null)
             {
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(chIt);
+                ReleaseComObject(chIt);
             }
             if (stats.Count > 0)
             {
@@ -1169,7 +1177,7 @@ namespace ECGConversion.DICOM
                                         catch { }
                                         cIt.Next();
                                     }
-                                    if (cIt != null) System.Runtime.InteropServices.Marshal.ReleaseComObject(cIt);
+                                    if (cIt != null) ReleaseComObject(cIt);
                                     break;
                                 }
                     per = tmpHearthBeat;
@@ -1358,22 +1366,24 @@ namespace ECGConversion.DICOM
             // size, or when no item matched.
             if (element != null && items != null && units != null && items.Length == units.Length)
             {                
-                string code = "";
-                List<string> scheme = new List<string>();
-                bool hasCode = false;
-                string units1 = "";
-                List<string> units2 = new List<string>();
-                List<string> units3 = new List<string>();
-                int double_size = 0;
-                string time = "";
-                List<string> point = new List<string>();
-                int[] rw = null;
                 SortedList cds = new SortedList();
 
                 DCXOBJIterator tmpIt = element.Value as DCXOBJIterator;
                 DCXOBJ ob = null;
                 while (!tmpIt.AtEnd())
                 {
+                    // Each annotation item is judged on its own: its code, value, group number and
+                    // channels.
+                    string code = "";
+                    List<string> scheme = new List<string>();
+                    bool hasCode = false;
+                    string units1 = "";
+                    List<string> units2 = new List<string>();
+                    List<string> units3 = new List<string>();
+                    int double_size = 0;
+                    string time = "";
+                    List<string> point = new List<string>();
+                    int[] rw = null;
                     ob = tmpIt.Get();
                     DCXELMIterator tmpIt2 = ob.iterator();
                     if (tmpIt2 == null) { tmpIt.Next(); continue; }
@@ -1420,44 +1430,44 @@ namespace ECGConversion.DICOM
                         catch { }
                         tmpIt2.Next();
                     }
-                    tmpIt.Next();
-                }
 
-                for (int i = 0; i < scheme.Count; i++)
-                {
-                    int j;
-                    for (j = 0; j < items.GetLength(1); j++) if (string.Compare(items[0, j], scheme[i]) == 0) break;
-                    if (j == items.GetLength(1)) continue;
-                    string val = null;
-                    int k = double_size;
-                    if (units[1, j] == null)
+                    for (int i = 0; i < scheme.Count; i++)
                     {
-                        // For point-based items the sample position is picked by the item's column
-                        // index, not by the code's position in scheme.
-                        if( units[0,j] == time ) if (j < point.Count) val = point[j];
-                    }
-                    else
-                    {
-                        if (hasCode)
+                        int j;
+                        for (j = 0; j < items.GetLength(1); j++) if (string.Compare(items[0, j], scheme[i]) == 0) break;
+                        if (j == items.GetLength(1)) continue;
+                        string val = null;
+                        int k = double_size;
+                        if (units[1, j] == null)
                         {
-                            // Numeric values are paired with concept codes by order of appearance:
-                            // the i-th matched code takes the i-th Numeric Value.
-                            if (i < units3.Count) val = units3[i];
+                            // For point-based items the sample position is paired with the concept
+                            // code by order of appearance, as numeric values are below.
+                            if( units[0,j] == time ) if (i < point.Count) val = point[i];
                         }
+                        else
+                        {
+                            if (hasCode)
+                            {
+                                // Numeric values are paired with concept codes by order of appearance:
+                                // the i-th matched code takes the i-th Numeric Value.
+                                if (i < units3.Count) val = units3[i];
+                            }
+                        }
+                        int[] bit_chan = rw;
+                        // An annotation is used only when its Referenced Waveform Channels list has as
+                        // many entries as rwc (two for s_MeasurementRWC); the entries themselves are
+                        // not compared.
+                        if (val == null || k < 0 || bit_chan.Length != rwc.Length) continue;
+                        string[] arr;
+
+                        // There is one row per annotation group number, and items of the same group
+                        // share that row.
+                        if (cds.Contains(k)) arr = (string[])cds[k];
+                        else { arr = new string[items.GetLength(1)]; cds.Add(k, arr); }
+
+                        arr[j] = val;
                     }
-                    int[] bit_chan = rw;
-                    // An annotation is used only when its Referenced Waveform Channels list has as
-                    // many entries as rwc (two for s_MeasurementRWC); the entries themselves are
-                    // not compared.
-                    if (val == null || k < 0 || bit_chan.Length != rwc.Length) continue;
-                    string[] arr;
-
-                    // There is one row per annotation group number, and items of the same group
-                    // share that row.
-                    if (cds.Contains(k)) arr = (string[])cds[k];
-                    else { arr = new string[items.GetLength(1)]; cds.Add(k, arr); }
-
-                    arr[j] = val;
+                    tmpIt.Next();
                 }
 
                 if (cds.Count > 0)

@@ -17,6 +17,8 @@ namespace MediaCaptureComp
     public sealed partial class MediaCapturePage : UserControl, IMediaCapturerClass
     {
         MediaCapture _mediaCap = null;
+        StorageFolder _outFolder = null;
+        StorageFile _currentVideo = null;
         bool _externalControl = false;
 
         /// <summary>
@@ -216,7 +218,7 @@ namespace MediaCaptureComp
             // One capturemedo exist at a time
             if (_mediaCap != null)
             {
-                if (((btnVideoCap.Content).ToString() == ("Stop")))
+                if (isRecording)
                 {
                     await StopRecordingVideo();
                 }
@@ -226,7 +228,7 @@ namespace MediaCaptureComp
             {
                 // open saved device and instantiate new connection to device
                 _mediaCap = new();
-                await _mediaCap.InitializeAsync();
+                await _mediaCap.InitializeAsync(new MediaCaptureInitializationSettings { VideoDeviceId = ((DeviceInformation)lstDevices.SelectedItem).Id });
                 //Binding the source for preview 
                 CaptureElmnt.Source = _mediaCap;
                 // start the preview feed
@@ -240,6 +242,7 @@ namespace MediaCaptureComp
             // catch errors: 
             catch (System.UnauthorizedAccessException ex)
             {
+                OnError?.Invoke(ex.Message);
                 // disable preview element and take picture and record video buttons
                 btnPhotoCap.IsEnabled = false;
                 btnVideoCap.IsEnabled = false;
@@ -254,6 +257,7 @@ namespace MediaCaptureComp
             }
             catch (Exception ex)
             {
+                OnError?.Invoke(ex.Message);
                 // disable preview element and take picture and recrod video buttons
                 btnPhotoCap.IsEnabled = false;
                 btnVideoCap.IsEnabled = false;
@@ -438,6 +442,7 @@ namespace MediaCaptureComp
             }
             catch (System.Exception ex)
             {
+                OnError?.Invoke(ex.Message);
                 _currentVideo = null;
                 await new MessageDialog(ex.Message, "Error occoured").ShowAsync();
                 btnVideoCap.Visibility = Visibility.Visible;
@@ -471,7 +476,7 @@ namespace MediaCaptureComp
         {
             if ( _mediaCap !=null)
             {
-                if (((btnVideoCap.Content).ToString() == ("Stop")))
+                if (isRecording)
                 {
                     await StopRecordingVideo();
                 }
