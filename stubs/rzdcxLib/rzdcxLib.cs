@@ -156,33 +156,29 @@ namespace rzdcxLib
         }
     }
 
-    public class DCXELMIterator
+    /// <summary>Walks a list: AtEnd, Get, Next.</summary>
+    public class DCXIterator<T>
     {
-        readonly List<DCXELM> _Elements;
+        readonly List<T> _List;
         int _Position;
 
-        internal DCXELMIterator(List<DCXELM> elements)
+        internal DCXIterator(List<T> list)
         {
-            _Elements = elements;
+            _List = list;
         }
 
-        public bool AtEnd() { return _Position >= _Elements.Count; }
-        public DCXELM Get() { return _Elements[_Position]; }
+        public bool AtEnd() { return _Position >= _List.Count; }
+        public T Get() { return _List[_Position]; }
         public void Next() { _Position++; }
     }
 
-    public class DCXOBJIterator
+    public class DCXELMIterator : DCXIterator<DCXELM>
     {
-        readonly List<DCXOBJ> _Items;
-        int _Position;
+        internal DCXELMIterator(List<DCXELM> elements) : base(elements) { }
+    }
 
-        internal DCXOBJIterator(List<DCXOBJ> items)
-        {
-            _Items = items;
-        }
-
-        public bool AtEnd() { return _Position >= _Items.Count; }
-        public DCXOBJ Get() { return _Items[_Position]; }
-        public void Next() { _Position++; }
+    public class DCXOBJIterator : DCXIterator<DCXOBJ>
+    {
+        internal DCXOBJIterator(List<DCXOBJ> items) : base(items) { }
     }
 }
