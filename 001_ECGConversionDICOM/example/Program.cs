@@ -23,7 +23,9 @@ namespace ECGConversionDICOMExample
             DCXOBJ obj = new DCXOBJ();
             obj.openFile(args[0]);
             RZDCXDICOMFormat format = new RZDCXDICOMFormat(obj);
-            Console.WriteLine("Works: " + format.Works());
+            bool works = format.Works();
+            Console.WriteLine("Works: " + works);
+            if (!works) return 1;
 
             IDemographic demo = format.Demographics;
             ushort age, height, weight;
