@@ -57,7 +57,6 @@ namespace Dynamsoft.DotNet.TWAIN
 
         readonly List<Source> _Sources = new List<Source>();
         Source _Current;
-        Control _VideoContainer;
 
         public DynamicDotNetTwain(string licenseKey)
         {
@@ -146,10 +145,9 @@ namespace Dynamsoft.DotNet.TWAIN
             set { if (Camera.Resolutions.Contains(value)) Camera.Current = value; else Fail("The camera does not offer that resolution."); }
         }
 
-        /// <summary>Shows the camera's live video in the container; null detaches it.</summary>
+        /// <summary>No camera is attached here, so no video is shown in the container.</summary>
         public void SetVideoContainer(Control container)
         {
-            _VideoContainer = container;
         }
 
         public void ResizeVideoWindow(int left, int top, int width, int height)
