@@ -58,6 +58,12 @@ namespace Tests
             Assert.True(Open(Waveform()).Works());
             Assert.False(Open("1.2.840.10008.5.1.4.1.1.9.1.2", "ECG", Waveform()).Works());
             Assert.False(Open(Ecg12Lead, "OT", Waveform()).Works());
+
+            // Without a Waveform Sequence the object is still judged, and a point measurement keeps its position.
+            Assert.False(Open("1.2.840.10008.5.1.4.1.1.9.1.2", "ECG").Works());
+            GlobalMeasurements mes;
+            Assert.Equal(0, Open(Annotations(Measurement("5.10.2.1-3", 0, "857"), Measurement("5.10.3-1", 0, point: 50))).GlobalMeasurements.getGlobalMeasurements(out mes));
+            Assert.Equal(50, mes.measurment[0].Ponset);
         }
 
         [Fact]
@@ -99,7 +105,8 @@ namespace Tests
 
             Assert.Equal("Doe", demo.LastName);
             Assert.Equal("John", demo.FirstName);
-            Assert.Equal("Dr", demo.SecondLastName);
+            Assert.Equal("", demo.SecondLastName);
+            Assert.Equal("Dr", demo.PrefixName);
             Assert.Equal("P-17", demo.PatientID);
             Assert.Equal(Sex.Female, demo.Gender);
             Assert.Equal(new[] { 1980, 2, 15 }, new int[] { demo.PatientBirthDate.Year, demo.PatientBirthDate.Month, demo.PatientBirthDate.Day });
@@ -186,6 +193,9 @@ namespace Tests
             GlobalMeasurements mes = GetMeasurements(Measurement("5.10.2.1-3", 0, "857"), Measurement("5.10.3-1", 0, "100"),
                 Measurement("5.10.3-1", 100, "102"), Measurement("5.10.3-1", 101, "98"));
             Assert.Equal(new ushort[] { 100, 102, 98 }, mes.measurment.Select(m => m.Ponset));
+
+            mes = GetMeasurements(Measurement("5.10.2.1-3", 0, "857"), Measurement("5.10.3-1", 100, "102"), Measurement("5.10.3-1", 101, "98"));
+            Assert.Equal(new ushort[] { 102, 98 }, mes.measurment.Select(m => m.Ponset));
 
             mes = GetMeasurements(Measurement("5.10.2.1-3", 0, "857"), Measurement("5.10.3-11", 0, "45", "deg"), Measurement("5.10.3-1", 1, "100"));
             GlobalMeasurement beat = Assert.Single(mes.measurment);

@@ -195,7 +195,7 @@ namespace ECGConversion.DICOM
         /// </summary>
         private void ReadValuesFromWaveformSequence()
         {
-            DCXOBJIterator chIt = _WaveformSequence.Value as DCXOBJIterator;
+            DCXOBJIterator chIt = _WaveformSequence?.Value as DCXOBJIterator;
             if (null == chIt) return;
 
             DCXOBJ chOb = null;
@@ -473,7 +473,7 @@ namespace ECGConversion.DICOM
         /// </summary>
         private void ReadSignalsValues()
         {
-            DCXOBJIterator chIt = _WaveformSequence.Value as DCXOBJIterator;
+            DCXOBJIterator chIt = _WaveformSequence?.Value as DCXOBJIterator;
             if (null == chIt) return;
             DCXOBJ chOb = null;
             DCXELMIterator cIt;
@@ -657,9 +657,9 @@ namespace ECGConversion.DICOM
         private string getName(int pos)
         {
             string name = TryGetTag(_DICOMData, DICOM_TAGS_ENUM.PatientsName);
-            // Empty name components are removed, so the positions shift: "A^^C" yields two parts,
-            // and index 1 returns "C".
-            string[] names = name.Split(new string[] { "^" }, StringSplitOptions.RemoveEmptyEntries);
+            // Empty name components keep their place, so "A^^C" gives "" at index 1 and "C" at
+            // index 2.
+            string[] names = name.Split(new string[] { "^" }, StringSplitOptions.None);
             if (pos < names.Length) return names[pos];
             return "";
         }
@@ -1147,11 +1147,11 @@ namespace ECGConversion.DICOM
                 // set is missing, has fewer rows, or has fewer non-null cells.
                 if (tmpHearthBeat != null && (per == null || per.Length < tmpHearthBeat.Length || calcNrOfValues(per) < calcNrOfValues(tmpHearthBeat)))
                 {                
-                                DCXOBJIterator chIt = _WaveformSequence.Value as DCXOBJIterator;
+                                DCXOBJIterator chIt = _WaveformSequence?.Value as DCXOBJIterator;
                                 DCXOBJ chOb = null;
                                 DCXELMIterator cIt;
                                 DCXELM cElement = null;
-                                while (!chIt.AtEnd())
+                                while (chIt != null && !chIt.AtEnd())
                                 {
                                     chOb = chIt.Get();
                                     cIt = chOb.iterator();
@@ -1223,13 +1223,14 @@ namespace ECGConversion.DICOM
                     {
                         GlobalMeasurement e = (_GlobalMeasurements.measurment != null && _GlobalMeasurements.measurment.Length == 1) ? _GlobalMeasurements.measurment[0]:null;
                         int p = 0;
-                        _GlobalMeasurements.measurment = new GlobalMeasurement[cnt];
+                        _GlobalMeasurements.measurment = new GlobalMeasurement[cnt + 1];
                         if(e != null) _GlobalMeasurements.measurment[0] = e;
                         for (int x = 0; x < cnt; x++)
                         {
                             // Each row with a group number of 100 or more starts a new entry,
-                            // while rows below that keep filling entry 0. Rows arrive in ascending
-                            // group order because GetValues builds them from a SortedList.
+                            // while rows below that keep filling entry 0, so cnt rows need up to
+                            // cnt + 1 entries. Rows arrive in ascending group order because
+                            // GetValues builds them from a SortedList.
                             if (per[x, val] != null && int.Parse(per[x, val]) >= start) p++;
                             if (_GlobalMeasurements.measurment[p] == null) _GlobalMeasurements.measurment[p] = new GlobalMeasurement();
                             for (int y = 0; y < val; y++)
@@ -1254,8 +1255,8 @@ namespace ECGConversion.DICOM
                         }
                         GlobalMeasurement[] ms = _GlobalMeasurements.measurment;
                         // Drops empty slots and trims the array. Example: rows with groups 0 and 5
-                        // both fill entry 0 and leave slot 1 null, so the array is rebuilt with
-                        // length 1.
+                        // both fill entry 0 and leave slots 1 and 2 null, so the array is rebuilt
+                        // with length 1.
                         if (ms != null && (ms.Length != p + 1 || ms[0] == null))
                         {
                             if (ms[p] != null) p++;
