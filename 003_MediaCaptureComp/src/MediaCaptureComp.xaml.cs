@@ -18,6 +18,7 @@ namespace MediaCaptureComp
     {
         MediaCapture _mediaCap = null;
         StorageFolder _outFolder = null;
+        Task _outFolderLookup = null;
         StorageFile _currentVideo = null;
         bool _externalControl = false;
 
@@ -65,7 +66,7 @@ namespace MediaCaptureComp
             {
                 outFolder = Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
             }
-            SetOutputFolder(outFolder);
+            _outFolderLookup = SetOutputFolder(outFolder);
             this.InitializeComponent();
 
             InitUI();
@@ -202,11 +203,11 @@ namespace MediaCaptureComp
         /// Check if Output folder exist.
         /// </summary>
         /// <param name="outFolder">Path of output directory</param>
-        async void SetOutputFolder(string outFolder)
+        async Task SetOutputFolder(string outFolder)
         {
-            // This method is async void, so the constructor does not wait for it; _outFolder stays
-            // null until the lookup finishes, and an invalid path raises its exception with
-            // nothing here to catch it.
+            // The constructor does not wait for the lookup; captures await _outFolderLookup before
+            // they use _outFolder, and an invalid path raises its exception there, where the
+            // capture reports it.
             _outFolder = await Windows.Storage.StorageFolder.GetFolderFromPathAsync(outFolder);
         }
 
@@ -296,7 +297,15 @@ namespace MediaCaptureComp
             btnPhotoCap.IsEnabled = false;
             btnVideoCap.IsEnabled = false;
 
-            await TakeAPhoto();
+            try
+            {
+                await TakeAPhoto();
+            }
+            catch (Exception ex)
+            {
+                OnError?.Invoke(ex.Message);
+                await new MessageDialog(ex.Message, "Error occoured").ShowAsync();
+            }
 
             btnPhotoCap.IsEnabled = true;
             btnVideoCap.IsEnabled = true;
@@ -310,6 +319,7 @@ namespace MediaCaptureComp
         {
             // create filename
             String fileName = $"{DateTime.Now.Ticks}.jpg";
+            await _outFolderLookup;
 
             // File names come from DateTime.Now.Ticks; two captures within the same tick share a
             // name, and GenerateUniqueName adds a suffix instead of overwriting.
@@ -326,7 +336,7 @@ namespace MediaCaptureComp
             Image image = new Image();
             BitmapImage bitmapImage = new BitmapImage();
             // read binary data from the file just saved
-            var thumbnail = await mediaFile.GetScaledImageAsThumbnailAsync(isVideo ? ThumbnailMode.VideosView : ThumbnailMode.PicturesView, 160, ThumbnailOptions.ResizeThumbnail);
+            using var thumbnail = await mediaFile.GetScaledImageAsThumbnailAsync(isVideo ? ThumbnailMode.VideosView : ThumbnailMode.PicturesView, 160, ThumbnailOptions.ResizeThumbnail);
             // streaming the image binary data to memory
             await bitmapImage.SetSourceAsync(thumbnail);
             // set the image source to what you have just streamed
@@ -411,6 +421,7 @@ namespace MediaCaptureComp
             btnVideoCap.Visibility = Visibility.Collapsed;
             try
             {
+                await _outFolderLookup;
                 StorageFile file = await _outFolder.CreateFileAsync($"{DateTime.Now.Ticks}.mp4", CreationCollisionOption.GenerateUniqueName);
                 // _currentVideo is assigned before recording starts so that the catch below can
                 // clear it; a later failure then leaves isRecording false and the start button
@@ -446,6 +457,7 @@ namespace MediaCaptureComp
                 _currentVideo = null;
                 await new MessageDialog(ex.Message, "Error occoured").ShowAsync();
                 btnVideoCap.Visibility = Visibility.Visible;
+                btnPhotoCap.IsEnabled = true;
             }
         }
 
@@ -491,9 +503,8 @@ namespace MediaCaptureComp
         /// <param name="e">Event arguments</param>
         private void lstDevices_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // ShutDown and NewMediaCap are both async void and are not awaited, so disposal of the
-            // old capture and creation of the new one can overlap.
-            ShutDown();
+            // NewMediaCap stops a running recording and disposes the old capture before it creates
+            // the new one; a ShutDown beside it would overlap with that, as neither is awaited.
             NewMediaCap();
         }
 
