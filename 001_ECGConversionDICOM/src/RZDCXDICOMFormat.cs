@@ -665,12 +665,12 @@ namespace ECGConversion.DICOM
         }
         public string LastName
         {
-            get { return getName(0); }
+            get { return getName(FAMILY); }
             set { }
         }
         public string FirstName
         {
-            get { return getName(1); }
+            get { return getName(GIVEN); }
             set { }
         }
         public string PatientID
@@ -680,17 +680,17 @@ namespace ECGConversion.DICOM
         }
         public string SecondLastName
         {
-            get { return getName(2); }
+            get { return getName(MIDDLE); }
             set { }
         }
         public string PrefixName
         {
-            get { return getName(3); }
+            get { return getName(PREFIX); }
             set { }
         }
         public string SuffixName
         {
-            get { return getName(4); }
+            get { return getName(SUFFIX); }
             set { }
         }
         /// <summary>
