@@ -105,7 +105,7 @@ namespace ECGConversion.DICOM
         /// Annotation group numbers at or above this value mark per-beat measurement sets; lower
         /// ones hold global values.
         /// </summary>
-        private int _StartPerBeatMeasurement { get { int ret = 100; return ret; } }
+        private int _StartPerBeatMeasurement { get { return 100; } }
         #endregion
 
         #region object definition
@@ -561,9 +561,8 @@ namespace ECGConversion.DICOM
                                 break;
                         }
                     }
-                    catch (Exception msg)
+                    catch (Exception)
                     {
-                        string x = msg.Message;                        
                     }
                     cIt.Next();
                 }
@@ -615,9 +614,8 @@ namespace ECGConversion.DICOM
                             break;
                         }
                     }
-                    catch (Exception msg)
+                    catch (Exception)
                     {
-                        string x = msg.Message;
                     }
                     cIt.Next();
                 }
@@ -853,14 +851,14 @@ namespace ECGConversion.DICOM
                 {
                     // The first tag that parses as yyyyMMdd with a year above 1000 wins. If none
                     // does, the default DateTime is returned.
-                    ss = DateTime.ParseExact(dat.ToString(), "yyyyMMdd", CultureInfo.InvariantCulture);
+                    ss = DateTime.ParseExact(dat, "yyyyMMdd", CultureInfo.InvariantCulture);
                     if (ss.Year > 1000) return ss;
                 }
                 catch (Exception) { }
                 dat = TryGetTag(_DICOMData, DICOM_TAGS_ENUM.AcquisitionDate);
                 try
                 {
-                    ss = DateTime.ParseExact(dat.ToString(), "yyyyMMdd", CultureInfo.InvariantCulture);
+                    ss = DateTime.ParseExact(dat, "yyyyMMdd", CultureInfo.InvariantCulture);
                     if (ss.Year > 1000) return ss;
                 }
                 catch (Exception) { }
@@ -876,16 +874,7 @@ namespace ECGConversion.DICOM
         {
             get
             {
-                ushort tmp;
-                try
-                {
-                    tmp = _HighpassFilter;
-                }
-                catch
-                {
-                    tmp = 0;
-                }
-                return tmp;
+                return _HighpassFilter;
             }
             set { }
         }
@@ -893,16 +882,7 @@ namespace ECGConversion.DICOM
         {
             get
             {
-                ushort tmp;
-                try
-                {
-                    tmp = _LowpassFilter;
-                }
-                catch
-                {
-                    tmp = 0;
-                }
-                return tmp;
+                return _LowpassFilter;
             }
             set { }
         }
@@ -910,16 +890,7 @@ namespace ECGConversion.DICOM
         {
             get
             {
-                byte tmp;
-                try
-                {
-                    tmp = _FilterMap;
-                }
-                catch
-                {
-                    tmp = 0;
-                }
-                return tmp;
+                return _FilterMap;
             }
             set { }
         }
@@ -1077,11 +1048,11 @@ namespace ECGConversion.DICOM
                 }
                 // Confirmed reports take their time from Verification DateTime and all others from
                 // Observation DateTime; only the yyyyMMdd form is parsed.
-                string time_str = TryGetTag( _DICOMData, (DICOM_TAGS_ENUM)(_Statements.confirmed ? DICOM_TAGS_ENUM.VerificationDateTime : DICOM_TAGS_ENUM.ObservationDateTime));
+                string time_str = TryGetTag( _DICOMData, _Statements.confirmed ? DICOM_TAGS_ENUM.VerificationDateTime : DICOM_TAGS_ENUM.ObservationDateTime);
                 try
                 {
                     DateTime x = DateTime.ParseExact(time_str, "yyyyMMdd", CultureInfo.InvariantCulture);
-                    if (x.Year > 1000) _Statements.time = new System.DateTime((int)(ushort)x.Year, (int)(byte)x.Month, (int)(byte)x.Day);
+                    if (x.Year > 1000) _Statements.time = new System.DateTime(x.Year, x.Month, x.Day);
                 }
                 catch (Exception) { }
                 // Without a valid date the acquisition time is used instead.
@@ -1708,7 +1679,7 @@ namespace ECGConversion.DICOM
                                     el = tmpIt.Get();
                                     if (el.Tag == (int)DICOM_TAGS_ENUM.CodeValue)
                                     {
-                                        switch (el.Value.ToString() as string)
+                                        switch (el.Value.ToString())
                                         {
                                             // Each factor converts the sensitivity unit to
                                             // microvolts, e.g. mV is 1e3 and uV is 1.
