@@ -1347,13 +1347,13 @@ namespace ECGConversion.DICOM
                     // Each annotation item is judged on its own: its code, value, group number and
                     // channels.
                     string code = "";
-                    List<string> scheme = new List<string>();
+                    List<string> conceptCodes = new List<string>();
                     bool hasCode = false;
-                    string units1 = "";
-                    List<string> units2 = new List<string>();
-                    List<string> units3 = new List<string>();
-                    int double_size = 0;
-                    string time = "";
+                    string unitCode = "";
+                    List<string> unitCodes = new List<string>();
+                    List<string> numericValues = new List<string>();
+                    int group = 0;
+                    string temporalRangeType = "";
                     List<string> point = new List<string>();
                     int[] rw = null;
                     ob = tmpIt.Get();
@@ -1369,22 +1369,22 @@ namespace ECGConversion.DICOM
                             {
                                 case DICOM_TAGS_ENUM.ConceptNameCodeSequence:
                                     if(IsCodeSequence( el, out code, "SCPECG", "1.3" ))
-                                        scheme.Add(code);
+                                        conceptCodes.Add(code);
                                     break;
                                 case DICOM_TAGS_ENUM.MeasurementUnitsCodeSequence:
-                                    if ( IsCodeSequence( el, out units1, "UCUM", "1.4" ) )
+                                    if ( IsCodeSequence( el, out unitCode, "UCUM", "1.4" ) )
                                     {
-                                        units2.Add(units1); hasCode = true;
+                                        unitCodes.Add(unitCode); hasCode = true;
                                     }
                                     break;
                                 case DICOM_TAGS_ENUM.NumericValue:
-                                    units3.Add(el.Value.ToString());
+                                    numericValues.Add(el.Value.ToString());
                                     break;
                                 case DICOM_TAGS_ENUM.AnnotationGroupNumber:
-                                    double_size = Convert.ToInt32(el.Value);
+                                    group = Convert.ToInt32(el.Value);
                                     break;
                                 case DICOM_TAGS_ENUM.TemporalRangeType:
-                                    time = el.Value.ToString();
+                                    temporalRangeType = el.Value.ToString();
                                     break;
                                 case DICOM_TAGS_ENUM.ReferencedSamplePositions:
                                     point.Add(el.Value.ToString());
@@ -1403,18 +1403,17 @@ namespace ECGConversion.DICOM
                         tmpIt2.Next();
                     }
 
-                    for (int i = 0; i < scheme.Count; i++)
+                    for (int i = 0; i < conceptCodes.Count; i++)
                     {
                         int j;
-                        for (j = 0; j < items.GetLength(1); j++) if (string.Compare(items[0, j], scheme[i]) == 0) break;
+                        for (j = 0; j < items.GetLength(1); j++) if (string.Compare(items[0, j], conceptCodes[i]) == 0) break;
                         if (j == items.GetLength(1)) continue;
                         string val = null;
-                        int k = double_size;
                         if (units[1, j] == null)
                         {
                             // For point-based items the sample position is paired with the concept
                             // code by order of appearance, as numeric values are below.
-                            if( units[0,j] == time ) if (i < point.Count) val = point[i];
+                            if( units[0,j] == temporalRangeType ) if (i < point.Count) val = point[i];
                         }
                         else
                         {
@@ -1422,20 +1421,19 @@ namespace ECGConversion.DICOM
                             {
                                 // Numeric values are paired with concept codes by order of appearance:
                                 // the i-th matched code takes the i-th Numeric Value.
-                                if (i < units3.Count) val = units3[i];
+                                if (i < numericValues.Count) val = numericValues[i];
                             }
                         }
-                        int[] bit_chan = rw;
                         // An annotation is used only when its Referenced Waveform Channels list has as
                         // many entries as rwc (two for s_MeasurementRWC); the entries themselves are
                         // not compared.
-                        if (val == null || k < 0 || bit_chan.Length != rwc.Length) continue;
+                        if (val == null || group < 0 || rw.Length != rwc.Length) continue;
                         string[] arr;
 
                         // There is one row per annotation group number, and items of the same group
                         // share that row.
-                        if (cds.Contains(k)) arr = (string[])cds[k];
-                        else { arr = new string[items.GetLength(1)]; cds.Add(k, arr); }
+                        if (cds.Contains(group)) arr = (string[])cds[group];
+                        else { arr = new string[items.GetLength(1)]; cds.Add(group, arr); }
 
                         arr[j] = val;
                     }
