@@ -1109,14 +1109,14 @@ namespace ECGConversion.DICOM
             // pons p_off QRS_o QRS_off T_off P_Axis QRS_Axis T_Axis
             string[,] per = GetValues(_AnnotationsSequence, s_MeasurementItems, s_MeasurementUnits, s_MeasurementRWC, true);
             
-            float mulVolt = 1;
+            float msPerSample = 1;
             if (vals != null)
             {
-                string[,] tmpHearthBeat = GetValues(_AnnotationsSequence, s_MeasurementItems, s_MeasurementUnitsPoints, s_MeasurementRWC, true);
+                string[,] perPoints = GetValues(_AnnotationsSequence, s_MeasurementItems, s_MeasurementUnitsPoints, s_MeasurementRWC, true);
 
                 // The sample-position set replaces the millisecond set only when the millisecond
                 // set is missing, has fewer rows, or has fewer non-null cells.
-                if (tmpHearthBeat != null && (per == null || per.Length < tmpHearthBeat.Length || calcNrOfValues(per) < calcNrOfValues(tmpHearthBeat)))
+                if (perPoints != null && (per == null || per.Length < perPoints.Length || calcNrOfValues(per) < calcNrOfValues(perPoints)))
                 {                
                                 DCXOBJIterator chIt = _WaveformSequence?.Value as DCXOBJIterator;
                                 DCXOBJ chOb = null;
@@ -1140,7 +1140,7 @@ namespace ECGConversion.DICOM
                                                 // becomes 300 ms. The loop stops after the first
                                                 // multiplexed group, so only its frequency is used.
                                                 try
-                                                { mulVolt = 1000f / ParseInt(cElement.Value.ToString()); }
+                                                { msPerSample = 1000f / ParseInt(cElement.Value.ToString()); }
                                                 catch { }
                                                 break;
                                             }
@@ -1151,7 +1151,7 @@ namespace ECGConversion.DICOM
                                     if (cIt != null) ReleaseComObject(cIt);
                                     break;
                                 }
-                    per = tmpHearthBeat;
+                    per = perPoints;
                 }
             }
             if (vals != null && per != null)
@@ -1211,10 +1211,10 @@ namespace ECGConversion.DICOM
                                     int tmp = ParseInt(per[x, y]);
                                     if (fields[y].FieldType == typeof(ushort))
                                     {
-                                        // Only ushort fields are scaled by mulVolt; short fields
+                                        // Only ushort fields are scaled by msPerSample; short fields
                                         // are copied unscaled. The range test is made on the value
                                         // before scaling.
-                                        if (tmp >= 0 && tmp <= ushort.MaxValue) fields[y].SetValue(_GlobalMeasurements.measurment[p], (ushort)(tmp * mulVolt));
+                                        if (tmp >= 0 && tmp <= ushort.MaxValue) fields[y].SetValue(_GlobalMeasurements.measurment[p], (ushort)(tmp * msPerSample));
                                     }
                                     else if (fields[y].FieldType == typeof(short))
                                     {
